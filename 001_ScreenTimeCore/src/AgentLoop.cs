@@ -20,7 +20,7 @@ public sealed class AgentLoop
     /// <summary>Save every N ticks (at ~1 Hz, every 30 s) plus on sync, block end, shutdown.</summary>
     private const int SaveEveryTicks = 30;
 
-    /// <summary>Re-ensure the helper and blocker tasks exist every N ticks.</summary>
+    /// <summary>Re-ensure every kid session's tray every N ticks.</summary>
     private const int EnsureTrayEveryTicks = 5;
 
     private readonly IPlatform _p;
@@ -97,6 +97,9 @@ public sealed class AgentLoop
         lock (_gate) _syncRequested = true;
     }
 
+    /// <summary>Ticks at the trusted clock's time.</summary>
+    public void Tick() => Tick(_clock.Now());
+
     public void Tick(DateTimeOffset now)
     {
         lock (_gate)
@@ -129,15 +132,14 @@ public sealed class AgentLoop
                 if (curTotal > 0)
                 {
                     // Attribute the currently-active session.
-                    if (tz != null && decision.ActiveKidSessionId is int k && State.SessionId == k)
+                    if (tz != null && decision.CountTime)
                     {
                         // Usage is booked against the family's calendar day, not the machine's, so
                         // a day boundary follows the family timezone.
-                        Ledger.Add(Evaluator.FamilyDate(now, tz), curTotal);
+                        Ledger.Add(Evaluator.FamilyDate(now, tz), (int)curTotal);
                     }
-                    else if (decision.ActiveKidSessionId is int k2
-                             && State.SessionId == k2
-                             && State.LastBudget is { } b && b.UsedSeconds + curTotal <= b.BudgetSeconds)
+                    else if (decision.CountTime
+                             && State.LastBudget is { } b && State.CurrentTotalSecs + curTotal <= b.BudgetSeconds)
                     {
                         // No family timezone yet (no sync): still show budget remaining this session.
                         State.CurrentTotalSecs += curTotal;
@@ -148,21 +150,19 @@ public sealed class AgentLoop
 
             // FamilyTz is resolved again here, not reused from the start of the tick; without a
             // zone the evaluation is Unavailable.
-            var e = FamilyTz() is { } tzNow ? Evaluator.Evaluate(now, tzNow, State) : Evaluator.Unavailable;
+            var e = FamilyTz() is { } tzNow && State.Template is { } template
+                ? Evaluator.Evaluate(now, tzNow, template, State.LastBudget,
+                    Ledger.UsedSeconds(Evaluator.FamilyDate(now, tzNow)), State.LockedUntil)
+                : Evaluator.Unavailable;
 
             // --- Warnings ------------------------------------------------------------
-            if (!locked && decision.ActiveKidSessionId is int warn && State.SessionId == warn
-                && State.LastBudget is { } bw && State.CurrentTotalSecs is { } used)
+            if (!locked && decision.CountTime && decision.ActiveKidSessionId is int warn
+                && !e.Blocked && e != Evaluator.Unavailable
+                && _warnings.Check(e.TimeLeftSeconds, now.AddSeconds(e.TimeLeftSeconds)) is int minutes)
             {
-                // The tracker returns the updated sent-warnings set, so each warning threshold
-                // fires once per stored set rather than on every tick.
-                State.WarningsSent = _warnings.Evaluate(
-                    used, bw.TotalSeconds, State.WarningsSent, (id, seconds) =>
-                    {
-                        _p.SendToTray(id, TrayMessage.Warning(
-                            TrayMessage.FormatRemainingForWarning(seconds)));
-                        return _p.TrayAcked(id, TrayMessage.GenerateMessageId());
-                    });
+                // The cutoff is the moment time runs out, so each threshold fires once until a
+                // later cutoff re-arms the tracker.
+                _p.SendToTray(warn, TrayMessage.Warning(minutes));
             }
 
             // --- Remember transitions for the state report ---------------------------
@@ -182,8 +182,7 @@ public sealed class AgentLoop
             if (_tickCount % SaveEveryTicks == 0) SaveLocked();
             if (_tickCount % EnsureTrayEveryTicks == 0)
             {
-                _p.EnsureHelperTask(decision.KidSessionIds);
-                _p.EnsureBlockerTask();
+                foreach (var sid in decision.KidSessionIds) _p.EnsureTray(sid);
             }
         }
     }

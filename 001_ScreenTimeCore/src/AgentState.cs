@@ -20,6 +20,9 @@ public sealed class AgentState
     public DateTimeOffset? LockedUntil { get; set; }   // set on rollback or tampering
     public int? BankMinutes { get; set; }              // banked minutes
     public string? KidLinkUrl { get; set; }
+    public DateTimeOffset? LastTick { get; set; }
+    // Seconds counted while there is no family timezone yet, against LastBudget.
+    public long CurrentTotalSecs { get; set; }
     // Credited bonus ids, kept so that a bonus is not granted twice.
     public List<string> SeenBonusIds { get; set; } = new();
 }

@@ -25,6 +25,10 @@ public static class Evaluator
         return new DateTimeOffset(TimeZoneInfo.ConvertTimeToUtc(local, tz), TimeSpan.Zero);
     }
 
+    /// <summary>No zone or no template yet: nothing to enforce.</summary>
+    public static readonly Evaluation Unavailable =
+        new(default, 0, 0, null, false, BlockReason.None, null);
+
     /// Year-9999 sentinel = indefinite lock (no end time).
     public static bool IsIndefinite(DateTimeOffset lockedUntil) => lockedUntil.Year >= 9999;
 
@@ -42,21 +46,21 @@ public static class Evaluator
 
         // Parent lock overrides everything: no countdown, warnings, or fresh notes.
         if (lockedUntil is { } lu && nowUtc < lu)
-            return new Evaluation(date, remaining, 0, end, true, BlockReason.ParentLock,
+            return new Evaluation(date, remaining, 0, end, true, BlockReason.Locked,
                 IsIndefinite(lu) ? null : lu);
 
         var start = LocalToUtc(date, day.StartMin, familyTz);
         var inWindow = nowUtc >= start && nowUtc < end;
-        // An exhausted budget outranks the hours check, so the reason shown is BudgetExhausted
+        // An exhausted budget outranks the hours check, so the reason shown is OutOfTime
         // even inside the window.
-        var block = remaining == 0 ? BlockReason.BudgetExhausted
+        var block = remaining == 0 ? BlockReason.OutOfTime
                   : !inWindow ? BlockReason.OutsideHours
                   : BlockReason.None;
 
         if (block == BlockReason.None)
             return new Evaluation(date, remaining,
-                SecondsUntil: Math.Min(remaining, (int)Math.Floor((end - nowUtc).TotalSeconds)),
-                WindowEnd: end, ShouldBlock: false, Block: block, NextWindowStart: null);
+                TimeLeftSeconds: Math.Min(remaining, (int)Math.Floor((end - nowUtc).TotalSeconds)),
+                WindowEnd: end, Blocked: false, Reason: block, NextAllowedStart: null);
 
         // Any block must show a next-allowed banner; tomorrow's window is the fallback case.
         var next = block == BlockReason.OutsideHours && nowUtc < start

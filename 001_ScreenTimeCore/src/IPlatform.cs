@@ -25,8 +25,3 @@ public interface ISecretProtector
     byte[] Unprotect(byte[] data);
 }
 
-/// <summary>Monotonic milliseconds since start.</summary>
-public interface ITickSource { long ElapsedMs { get; } }
-
-/// <summary>Wall clock (UTC).</summary>
-public interface IWallClock { DateTimeOffset UtcNow { get; } }

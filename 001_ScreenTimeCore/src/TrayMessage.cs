@@ -73,6 +73,6 @@ public sealed record TrayMessage(
         // Hours 0 and 12 both print as 12: 00:05 becomes "12:05am", 12:30 becomes "12:30pm".
         var hour = local.Hour % 12 == 0 ? 12 : local.Hour % 12;
         // Invariant culture keeps digits and separators fixed whatever the machine's locale is.
-        return string.Create(CultureInfo.InvariantCulture, $"{hour}:{local.Minute:00}{(local.Hour < 12 ? "am" : "pm")}");
+        return FormattableString.Invariant($"{hour}:{local.Minute:00}{(local.Hour < 12 ? "am" : "pm")}");
     }
 }

@@ -29,9 +29,9 @@ public sealed class SystemWallClock : IWallClock
 public sealed class TrustedClock
 {
     // Guarded by _lock: the anchor must never be read or written apart from its tick base.
-    private ITickSource            _ticks;
-    private IWallClock             _wall;
-    private readonly object _lock;
+    private readonly ITickSource   _ticks;
+    private readonly IWallClock    _wall;
+    private readonly object _lock = new();
     /// <summary>
     /// Null until the first server time arrives; until then Now falls back to the wall clock.
     /// </summary>
@@ -42,6 +42,23 @@ public sealed class TrustedClock
     /// The latest time <see cref="Now"/> has handed out; <see cref="Now"/> never goes back past it.
     /// </summary>
     public DateTimeOffset LastTrusted { get; private set; }
+
+    /// <summary>
+    /// <paramref name="lastTrusted"/> is the persisted LastTrusted, so time never runs back across
+    /// a restart.
+    /// </summary>
+    public TrustedClock(ITickSource ticks, IWallClock wall, DateTimeOffset? lastTrusted = null)
+    {
+        _ticks = ticks;
+        _wall = wall;
+        LastTrusted = lastTrusted ?? DateTimeOffset.MinValue;
+    }
+
+    /// <summary>The latest time the agent acted on; LastTrusted never goes back past it.</summary>
+    public void Observe(DateTimeOffset now)
+    {
+        lock (_lock) { if (now > LastTrusted) LastTrusted = now; }
+    }
 
     /// <summary>
     /// Each call re-anchors to the new server time, discarding the previous anchor and any drift

@@ -71,7 +71,7 @@ internal sealed class TrayContext : ApplicationContext
         {
             try
             {
-                await using var pipe = new NamedPipeClientStream(".", pipeName, PipeDirection.InOut, PipeOptions.Asynchronous);
+                using var pipe = new NamedPipeClientStream(".", pipeName, PipeDirection.InOut, PipeOptions.Asynchronous);
                 // The 2000 ms timeout and the 2000 ms delay below set the retry pace while the
                 // agent is absent.
                 await pipe.ConnectAsync(2000, ct);

@@ -87,7 +87,7 @@ internal sealed class TrayPipeServer : IDisposable
                 {
                     var line = await reader.ReadLineAsync(ch.Cts.Token);
                     if (line == null) break;
-                    if (TrayMessage.TryParse(line, out var m) && m?.Type == "ack" && m.BlockId != null)
+                    if (TrayMessage.FromLine(line) is { } m && m.Type == "ack" && m.BlockId != null)
                         ch.Acks[m.BlockId] = 1;
                 }
             }

@@ -242,12 +242,11 @@ internal sealed class WindowsPlatform : IPlatform
         IntPtr env = IntPtr.Zero;
         try
         {
-            const uint TOKEN_ALL_ACCESS = 0x000F01FF;
             // CreateProcessAsUser needs a primary token, while WTSQueryUserToken hands back one
             // that is duplicated here as primary.
-            if (!Native.DuplicateTokenEx(userToken, TOKEN_ALL_ACCESS, IntPtr.Zero,
-                    Native.SECURITY_IMPERSONATION_LEVEL.SecurityImpersonation,
-                    Native.TOKEN_TYPE.TokenPrimary, out primary))
+            if (!Native.DuplicateTokenEx(userToken, Native.TOKEN_ALL_ACCESS, IntPtr.Zero,
+                    Native.SecurityImpersonation,
+                    Native.TokenPrimary, out primary))
                 return;
 
             // A failure here leaves env at zero, and the tray then inherits the service's
