@@ -69,3 +69,26 @@ public class AgentLoopTests
         Assert.Equal(seen, restarted.Now());
     }
 }
+
+public class TrayStatusTests
+{
+    [Fact]
+    public async Task After_a_sync_every_tick_tells_the_kid_time_left_cutoff_bank_and_link_and_a_block_with_its_reason()
+    {
+        using var rig = new Rig(new AgentState { DeviceToken = "t" }).Kid(1);
+        rig.Sync.Outcomes.Enqueue(new SyncOutcome.Ok(Rig.Reply(bank: 20, kidLink: "https://kid.example/chores")));
+        await rig.Loop.SyncIfDueAsync(CancellationToken.None);
+
+        rig.Run(0);
+        var state = rig.Platform.To(1, "state").Last();
+        Assert.Equal("https://kid.example/chores", state.KidLinkUrl);
+        Assert.Equal("1h 00m left today · PC off at 9:30pm · Bank 20 min", TrayText.Status(state));
+
+        rig.State.LockedUntil = Rig.Start.AddHours(1);
+        rig.Run(0);
+        state = rig.Platform.To(1, "state").Last();
+        Assert.True(state.Blocked);
+        Assert.Equal(nameof(BlockReason.Locked), state.Reason);
+        Assert.Equal("Locked by a parent", TrayText.Status(state));
+    }
+}

@@ -89,6 +89,15 @@ sealed class Rig : IDisposable
     public static Template EveryDay(int allowanceMin, string start, string end) =>
         new(Enumerable.Repeat(new DaySchedule(allowanceMin, Contract.ParseHhmm(start), Contract.ParseHhmm(end)), 7).ToList());
 
+    /// <summary>What the dashboard answers a sync with: every day the same allowance and window.</summary>
+    public static SyncResponse Reply(int allowanceMin = 60, string start = "08:00", string end = "21:30",
+        int budgetSeconds = 3600, int usedSeconds = 0, IReadOnlyList<BonusEvent>? bonus = null,
+        DateTimeOffset? lockedUntil = null, int? bank = null, string? kidLink = null) =>
+        new(Start, "UTC",
+            Contract.WeekdayKeys.ToDictionary(k => k, _ => new DayTemplateDto(allowanceMin, start, end)),
+            new TodayDto(Today, budgetSeconds, usedSeconds, bonus ?? []),
+            lockedUntil, bank, kidLink);
+
     public Rig Kid(int id, bool active = true, bool locked = false)
     {
         Platform.Sessions.Add(new SessionInfo(id, "kid" + id, false, active, locked));

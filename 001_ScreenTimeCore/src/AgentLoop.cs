@@ -165,6 +165,20 @@ public sealed class AgentLoop
                 _p.SendToTray(warn, TrayMessage.Warning(minutes));
             }
 
+            // --- Status for every kid's tray -------------------------------------------
+            // Sent on every tick, so a lost message costs at most one refresh. Before any
+            // evaluation the budget less what the no-zone branch counted stands in for it.
+            var status = e != Evaluator.Unavailable
+                ? TrayMessage.State(e.TimeLeftSeconds,
+                    e.WindowEnd is { } cutoff && tz != null ? TrayMessage.FormatClock(cutoff, tz) : null,
+                    e.Blocked, e.Reason, State.BankMinutes, State.KidLinkUrl)
+                : State.LastBudget is { } known
+                    ? TrayMessage.State((int)Math.Max(0, known.BudgetSeconds - State.CurrentTotalSecs), null,
+                        false, BlockReason.None, State.BankMinutes, State.KidLinkUrl)
+                    : null;
+            if (status != null)
+                foreach (var sid in decision.KidSessionIds) _p.SendToTray(sid, status);
+
             // --- Remember transitions for the state report ---------------------------
             if (e.Blocked != _lastBlocked || (decision.ActiveKidSessionId is int k3) != _lastActiveKid)
             {
