@@ -57,6 +57,26 @@ sealed class ScriptedSync : ISyncApi
     }
 }
 
+/// <summary>The dashboard's side of SyncClient's HTTP calls: answers in order, and keeps what it was sent.</summary>
+sealed class QueuedHandler : HttpMessageHandler
+{
+    public Queue<HttpResponseMessage> Answers { get; } = new();
+    public List<(HttpRequestMessage Request, string Body)> Seen { get; } = new();
+
+    public void Enqueue(System.Net.HttpStatusCode status, object? body = null) =>
+        Answers.Enqueue(new HttpResponseMessage(status)
+        {
+            Content = new StringContent(System.Text.Json.JsonSerializer.Serialize(body, Contract.Json),
+                System.Text.Encoding.UTF8, "application/json"),
+        });
+
+    protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct)
+    {
+        Seen.Add((request, request.Content is null ? "" : await request.Content.ReadAsStringAsync(ct)));
+        return Answers.Dequeue();
+    }
+}
+
 /// <summary>An AgentLoop joined as the service joins it, on fakes for Windows, the clock and the network.</summary>
 sealed class Rig : IDisposable
 {
@@ -71,11 +91,11 @@ sealed class Rig : IDisposable
     public AgentState State { get; }
     public AgentLoop Loop { get; }
 
-    public Rig(AgentState? state = null)
+    public Rig(AgentState? state = null, ISyncApi? sync = null)
     {
         State = state ?? new AgentState();
         Loop = new AgentLoop(Platform, new TrustedClock(Clock, Clock, State.LastTrusted),
-            new StateStore(Dir, Protector), Sync, State);
+            new StateStore(Dir, Protector), sync ?? Sync, State);
     }
 
     /// <summary>A synced family in UTC whose every day runs 00:00–24:00 with this allowance.</summary>
