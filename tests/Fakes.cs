@@ -10,14 +10,13 @@ sealed class RecordingPlatform : IPlatform
     public List<(int Session, TrayMessage Message)> Sent { get; } = new();
     public List<int> LoggedOff { get; } = new();
     public HashSet<(int, string)> Acks { get; } = new();
-    public List<(Template, TimeZoneInfo)> LogonHours { get; } = new();
 
     public IReadOnlyList<SessionInfo> GetSessions() => Sessions.ToList();
     public void Logoff(int sessionId) => LoggedOff.Add(sessionId);
     public void EnsureTray(int sessionId) { }
     public void SendToTray(int sessionId, TrayMessage m) => Sent.Add((sessionId, m));
     public bool TrayAcked(int sessionId, string blockId) => Acks.Contains((sessionId, blockId));
-    public void ApplyLogonHours(Template t, TimeZoneInfo tz) => LogonHours.Add((t, tz));
+    public void ApplyLogonHours(Template t, TimeZoneInfo tz) { }
 
     public IEnumerable<TrayMessage> To(int session, string type) =>
         Sent.Where(s => s.Session == session && s.Message.Type == type).Select(s => s.Message);
