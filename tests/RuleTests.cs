@@ -65,8 +65,12 @@ public class ContractRules
     }
 
     [Fact]
-    public void ToTemplate_refuses_a_missing_weekday_and_a_start_not_before_the_end()
+    public void ToTemplate_takes_empty_times_as_a_day_off_and_refuses_a_missing_weekday_or_a_start_not_before_the_end()
     {
+        var tuesdayOff = Rig.Reply();
+        tuesdayOff.Template["tue"] = new DayTemplateDto(60, "", "");
+        Assert.Equal(0, tuesdayOff.ToTemplate().For(1).AllowanceMin);
+
         var missing = Rig.Reply();
         missing.Template.Remove("sun");
         Assert.Throws<FormatException>(() => missing.ToTemplate());

@@ -20,6 +20,8 @@ public sealed record SyncResponse(
         // evaluator.
         if (!Template.TryGetValue(k, out var d))
             throw new FormatException($"Template is missing '{k}'");
+        // Empty start and end mark a day off: no allowance and no window.
+        if (d.Start == "" && d.End == "") return new DaySchedule(0, 0, 0);
         var s = Contract.ParseHhmm(d.Start);
         var e = Contract.ParseHhmm(d.End);
         // Start must be strictly before end, so empty or overnight windows are rejected. A zero
