@@ -103,7 +103,7 @@ internal sealed class TrayContext : ApplicationContext
             }
             finally
             {
-                // Cleared on every exit so Ack never writes to a pipe that has been disposed.
+                // Cleared on every exit so Ack stops writing to a pipe that has been disposed.
                 _writer = null;
             }
 
@@ -207,6 +207,7 @@ internal sealed class TrayContext : ApplicationContext
         if (w == null) { return; } // not connected
         try { w.WriteLine(TrayMessage.Ack(blockId).ToLine()); }
         catch (IOException) { /* agent went away */ }
+        catch (ObjectDisposedException) { /* the pipe closed before the pipe thread cleared the field */ }
     }
 
     protected override void Dispose(bool disposing)
