@@ -22,6 +22,9 @@ internal sealed class TrayPipeServer : IDisposable
 
     public static string PipeName(int sessionId) => $@"ScreenTime.Tray.{sessionId}";
 
+    /// <summary>How long one message may wait for a tray that has stopped reading.</summary>
+    private static readonly TimeSpan WriteTimeout = TimeSpan.FromSeconds(2);
+
     /// <summary>
     /// TryAdd is atomic, so repeated calls for the same session start only one listener; the extra
     /// Channel is thrown away.
@@ -35,7 +38,8 @@ internal sealed class TrayPipeServer : IDisposable
 
     /// <summary>
     /// Messages to sessions with no connected tray are dropped, and nothing is queued for later. A
-    /// write failure clears Writer until the tray reconnects.
+    /// write failure clears Writer until the tray reconnects; a write that outlasts WriteTimeout is
+    /// cancelled and the pipe closed, so the lock is released and the tray reconnects.
     /// </summary>
     public void Send(int sessionId, TrayMessage m)
     {
@@ -43,7 +47,10 @@ internal sealed class TrayPipeServer : IDisposable
         lock (ch.WriteLock)
         {
             if (ch.Writer == null) return;
-            try { ch.Writer.WriteLine(m.ToLine()); ch.Writer.Flush(); }
+            using var timeout = new CancellationTokenSource(WriteTimeout);
+            // The writer flushes itself (AutoFlush), so the write's cancellation covers the flush.
+            try { ch.Writer.WriteLineAsync(m.ToLine().AsMemory(), timeout.Token).GetAwaiter().GetResult(); }
+            catch (OperationCanceledException) { ch.Writer.BaseStream.Dispose(); ch.Writer = null; }
             catch (IOException) { ch.Writer = null; }
             catch (ObjectDisposedException) { ch.Writer = null; }
         }
@@ -71,7 +78,8 @@ internal sealed class TrayPipeServer : IDisposable
             {
                 // One pipe per session → the tray of that session is the only possible client.
                 // Only SYSTEM and this user's SID get access.
-                var security = PipeSecurityFor(sessionId);
+                var security = PipeSecurityFor(sessionId)
+                    ?? throw new IOException($"No user token for session {sessionId} yet");
                 using var server = NamedPipeServerStreamAcl.Create(
                     PipeName(sessionId), PipeDirection.InOut, 1,
                     PipeTransmissionMode.Byte, PipeOptions.Asynchronous, 0, 0, security);
@@ -91,7 +99,9 @@ internal sealed class TrayPipeServer : IDisposable
                         ch.Acks[m.BlockId] = 1;
                 }
             }
-            catch (OperationCanceledException) { return; }
+            // Only the channel's own cancel ends the listener; a read cut off by Send closing the
+            // pipe goes on to a new pipe.
+            catch (OperationCanceledException) when (ch.Cts.IsCancellationRequested) { return; }
             catch (IOException) { }
             catch (Exception ex) { _log.Error($"Tray pipe (session {sessionId}): {ex.Message}"); }
 
@@ -105,8 +115,8 @@ internal sealed class TrayPipeServer : IDisposable
     /// <summary>SYSTEM + the session's own user, nobody else.</summary>
     private static PipeSecurity? PipeSecurityFor(int sessionId)
     {
-        // If the user token is unavailable this returns null, and the pipe is created with default
-        // security instead of this explicit ACL.
+        // If the user token is unavailable this returns null, and no pipe is created until a later
+        // try finds it.
         if (!Native.WTSQueryUserToken(sessionId, out var tok)) return null;
         try
         {
