@@ -24,7 +24,7 @@ public sealed record SyncResponse(
         if (d.Start == "" && d.End == "") return new DaySchedule(0, 0, 0);
         var s = Contract.ParseHhmm(d.Start);
         var e = Contract.ParseHhmm(d.End);
-        // Start must be strictly before end, so empty or overnight windows are rejected. A zero
+        // Start must be strictly before end, so zero-length or overnight windows are rejected. A zero
         // allowance is accepted and marks a day with no access.
         if (s >= e || d.AllowanceMin < 0)
             throw new FormatException($"Invalid template day '{k}'");
