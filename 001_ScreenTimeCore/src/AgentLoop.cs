@@ -23,7 +23,7 @@ public sealed class AgentLoop
     /// <summary>Re-ensure every kid session's tray every N ticks.</summary>
     private const int EnsureTrayEveryTicks = 5;
 
-    private readonly IPlatform _p;
+    private readonly IPlatform _platform;
     private readonly TrustedClock _clock;
     private readonly StateStore _store;
     private readonly ISyncApi _sync;
@@ -45,7 +45,7 @@ public sealed class AgentLoop
     private bool _lastBlocked;
     public AgentLoop(IPlatform platform, TrustedClock clock, StateStore store, ISyncApi sync, AgentState state)
     {
-        _p = platform;
+        _platform = platform;
         _clock = clock;
         _store = store;
         _sync = sync;
@@ -108,9 +108,9 @@ public sealed class AgentLoop
             State.LastTick = now;
 
             var tz = FamilyTz();
-            var sessions = _p.GetSessions();
-            var locked = _p.IsSuspended;
-            var decision = SessionLogic.Decide(sessions, locked);
+            var sessions = _platform.GetSessions();
+            var suspended = _platform.IsSuspended;
+            var decision = SessionLogic.Decide(sessions, suspended);
 
             // --- Integrate usage since last tick -------------------------------------
             if (_lastTick is { } last)
@@ -156,13 +156,13 @@ public sealed class AgentLoop
                 : Evaluator.Unavailable;
 
             // --- Warnings ------------------------------------------------------------
-            if (!locked && decision.CountTime && decision.ActiveKidSessionId is int warn
+            if (!suspended && decision.CountTime && decision.ActiveKidSessionId is int warn
                 && !e.Blocked && e != Evaluator.Unavailable
                 && _warnings.Check(e.TimeLeftSeconds, now.AddSeconds(e.TimeLeftSeconds)) is int minutes)
             {
                 // The cutoff is the moment time runs out, so each threshold fires once until a
                 // later cutoff re-arms the tracker.
-                _p.SendToTray(warn, TrayMessage.Warning(minutes));
+                _platform.SendToTray(warn, TrayMessage.Warning(minutes));
             }
 
             // --- Status for every kid's tray -------------------------------------------
@@ -177,10 +177,10 @@ public sealed class AgentLoop
                         false, BlockReason.None, State.BankMinutes, State.KidLinkUrl)
                     : null;
             if (status != null)
-                foreach (var sid in decision.KidSessionIds) _p.SendToTray(sid, status);
+                foreach (var sid in decision.KidSessionIds) _platform.SendToTray(sid, status);
 
             // --- Remember transitions for the state report ---------------------------
-            if (e.Blocked != _lastBlocked || (decision.ActiveKidSessionId is int k3) != _lastActiveKid)
+            if (e.Blocked != _lastBlocked || (decision.ActiveKidSessionId is int) != _lastActiveKid)
             {
                 // Only the latest values are kept; the sync report sends these flags as they stand
                 // at capture time.
@@ -196,7 +196,7 @@ public sealed class AgentLoop
             if (_tickCount % SaveEveryTicks == 0) SaveLocked();
             if (_tickCount % EnsureTrayEveryTicks == 0)
             {
-                foreach (var sid in decision.KidSessionIds) _p.EnsureTray(sid);
+                foreach (var sid in decision.KidSessionIds) _platform.EnsureTray(sid);
             }
         }
     }
@@ -224,24 +224,24 @@ public sealed class AgentLoop
             var elapsed = now - bat;
 
             // An ack counts only from the active kid session and only for this block's id.
-            var active = decision.ActiveKidSessionId is int ak && _p.TrayAcked(ak, bid);
+            var acked = decision.ActiveKidSessionId is int ak && _platform.TrayAcked(ak, bid);
             // The notice is resent on every tick until acked, so a tray that starts late still
             // receives it.
-            if (!active)
+            if (!acked)
             {
                 foreach (var sid in decision.KidSessionIds)
                 {
-                    _p.SendToTray(sid, TrayMessage.BlockedNotice(bid, bmsg));
+                    _platform.SendToTray(sid, TrayMessage.BlockedNotice(bid, bmsg));
                 }
             }
 
             // After an ack the session ends at 10 s; without one, every kid session is logged off
             // at 15 s regardless.
-            if ((elapsed >= BlockGrace && active) || elapsed >= BlockForce)
+            if ((elapsed >= BlockGrace && acked) || elapsed >= BlockForce)
             {
                 foreach (var sid in decision.KidSessionIds)
                 {
-                    _p.Logoff(sid);
+                    _platform.Logoff(sid);
                 }
                 // Cleared after logoff so a block that continues later starts a fresh notice with
                 // a new id and timer.
@@ -350,13 +350,13 @@ public sealed class AgentLoop
 
         if (logonHoursChanged && FamilyTz() is { } tz2)
         {
-            _p.ApplyLogonHours(t, tz2);
+            _platform.ApplyLogonHours(t, tz2);
             _logonHoursDate = Evaluator.FamilyDate(_clock.Now(), tz2);
         }
 
-        var sessions = _p.GetSessions();
-        var locked = _p.IsSuspended;
-        var decision = SessionLogic.Decide(sessions, locked);
+        var sessions = _platform.GetSessions();
+        var suspended = _platform.IsSuspended;
+        var decision = SessionLogic.Decide(sessions, suspended);
         foreach (var ev in r.Today.BonusEvents)
         {
             // SeenBonusIds keeps a bonus from being greeted twice across syncs; an id is recorded
@@ -366,7 +366,7 @@ public sealed class AgentLoop
                 State.SeenBonusIds.Add(ev.Id);
                 // Greet only when a kid session is active.
                 if (decision.ActiveKidSessionId is int k)
-                    _p.SendToTray(k, TrayMessage.Bonus(ev.Minutes, ev.Note));
+                    _platform.SendToTray(k, TrayMessage.Bonus(ev.Minutes, ev.Note));
             }
         }
     }

@@ -33,7 +33,7 @@ public sealed class StateStore(string dir, ISecretProtector protector)
     /// an identical file each time wears the disk needlessly. Tracks the last persisted
     /// identity and skips when unchanged.
     /// </summary>
-    string _lastIdentityJson = "";
+    string _lastIdentityKey = "";
 
     /// <summary>Returns null only when neither the state nor the identity can be read — an
     /// agent with no template yet pulled still loads, because the identity lives elsewhere.</summary>
@@ -113,14 +113,14 @@ public sealed class StateStore(string dir, ISecretProtector protector)
         // comparing keys detects a real change even if protecting the same token yields different
         // bytes each time. The key starts empty, so the first Save in a process always writes
         // identity.
-        if (_lastIdentityJson != identityKey || !File.Exists(IdentityPath))
+        if (_lastIdentityKey != identityKey || !File.Exists(IdentityPath))
         {
             // No backup for identity: it changes only at pairing, and a failed read there is
             // recovered by re-pairing.
             WriteDurably(IdentityPath, identityJson, keepBackup: false);
             // Set only after the write returns; if WriteDurably throws, the next Save retries the
             // identity.
-            _lastIdentityJson = identityKey;
+            _lastIdentityKey = identityKey;
         }
 
         var p = new Persisted(
