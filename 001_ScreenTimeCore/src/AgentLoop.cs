@@ -216,7 +216,7 @@ public sealed class AgentLoop
                     BlockReason.Locked when e.NextAllowedStart is { } u =>
                         $"Your PC was locked by a parent until {TrayMessage.FormatClock(u, tz)}.",
                     BlockReason.Locked => "Your PC was locked by a parent until they unlock it.",
-                    _ => "No time left today. Ask a parent.",
+                    _ => TrayMessage.NoTimeLeft,
                 };
                 _pendingBlock = (Guid.NewGuid().ToString("N"), now, msg);
             }

@@ -155,7 +155,7 @@ internal sealed class TrayContext : ApplicationContext
                 CloseBlocked();
                 break;
             case "blocked" when m.BlockId is { } blockId:
-                ShowBlocked(m.Message ?? "No time left today. Ask a parent.");
+                ShowBlocked(m.Message ?? TrayMessage.NoTimeLeft);
                 // The ack goes out after the card is shown, so the agent hears only about a block
                 // that is on screen.
                 Ack(blockId);

@@ -77,7 +77,7 @@ internal sealed class ScreenTimeService : ServiceBase
             var loop = _loop;
             // Named pipes would be cleaner, but a file drop works identically under elevation
             // boundaries and keeps the service independent of the tray being alive.
-            var pairingFile = Path.Combine(AgentPaths.DataDir, "pairing.json");
+            var pairingFile = Path.Combine(AgentPaths.DataDir, PairingHandoff.FileName);
             // The File.Exists check avoids trying to consume the handoff every second when there
             // is no pairing file; TryConsume decides whether the pairing is applied.
             if (File.Exists(pairingFile) && loop.ApplyPairing(s => PairingHandoff.TryConsume(AgentPaths.DataDir, _protector, s)))

@@ -103,8 +103,7 @@ internal sealed class WindowsPlatform : IPlatform
                 return false;
             // SessionFlags sits at byte 16: a 4-byte Level, padding to 8, then SessionId,
             // SessionState and SessionFlags, 4 bytes each.
-            var locked = Marshal.ReadInt32(p, SessionFlagsOffset);
-            return locked == WTS_SESSIONSTATE_LOCK;
+            return Marshal.ReadInt32(p, SessionFlagsOffset) == WTS_SESSIONSTATE_LOCK;
         }
         finally { Native.WTSFreeMemory(p); }
     }
@@ -189,7 +188,7 @@ internal sealed class WindowsPlatform : IPlatform
         // LG_INCLUDE_INDIRECT also counts membership that comes through a global group, not only
         // direct local membership.
         if (Native.NetUserGetLocalGroups(null, user, 0, Native.LG_INCLUDE_INDIRECT,
-                out var buf, -1, out var entries, out _) != 0)
+                out var buf, Native.MAX_PREFERRED_LENGTH, out var entries, out _) != Native.NERR_Success)
             return null;
         try
         {
@@ -258,12 +257,10 @@ internal sealed class WindowsPlatform : IPlatform
                 cb = Marshal.SizeOf<Native.STARTUPINFO>(),
                 lpDesktop = @"winsta0\default",
             };
-            const uint NO_WINDOW = 0x08000000;
-            const uint UNICODE_ENVIRONMENT = 0x00000400;
             // argv[0] is the quoted exe path, so paths containing spaces still parse.
             string cmd = $"\"{exe}\" --session {sessionId}";
             bool ok = Native.CreateProcessAsUser(primary, exe, cmd, IntPtr.Zero, IntPtr.Zero, false,
-                NO_WINDOW | UNICODE_ENVIRONMENT, env, Path.GetDirectoryName(exe), ref si, out var pi);
+                Native.CREATE_NO_WINDOW | Native.CREATE_UNICODE_ENVIRONMENT, env, Path.GetDirectoryName(exe), ref si, out var pi);
             if (ok)
             {
                 // The tray is not awaited, so both handles are closed at once to avoid leaking
@@ -322,7 +319,7 @@ internal sealed class WindowsPlatform : IPlatform
                     int rc = Native.NetUserSetInfo(null, name, 1020, ref info, out _);
                     // A failure on one account is logged and the loop moves on, so the other
                     // accounts still get their hours.
-                    if (rc != 0) log.Warn($"Setting logon hours for '{name}' failed: {rc}");
+                    if (rc != Native.NERR_Success) log.Warn($"Setting logon hours for '{name}' failed: {rc}");
                 }
             }
             finally { Marshal.FreeHGlobal(ptr); }
@@ -335,8 +332,8 @@ internal sealed class WindowsPlatform : IPlatform
         int resume = 0;
         // Level 1 with a preferred length of -1 asks for all entries in one buffer, so the resume
         // handle is never followed.
-        if (Native.NetUserEnum(null, 1, Native.FILTER_NORMAL_ACCOUNT, out var buf, -1,
-                out var entries, out _, ref resume) != 0)
+        if (Native.NetUserEnum(null, 1, Native.FILTER_NORMAL_ACCOUNT, out var buf, Native.MAX_PREFERRED_LENGTH,
+                out var entries, out _, ref resume) != Native.NERR_Success)
             yield break;
         var names = new List<string>();
         try
