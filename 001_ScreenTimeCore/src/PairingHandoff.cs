@@ -2,8 +2,8 @@ using System.Text.Json;
 
 namespace ScreenTime.Core;
 
-/// Service→tray hand-off: the service finishes pairing, protects the token for the
-/// console user, and atomically drops the JSON; the tray consumes on next start.
+/// Pairing app→service hand-off: the pairing app finishes pairing, protects the token, and
+/// atomically drops the JSON; the service consumes it on its next tick.
 public static class PairingHandoff
 {
     public const string FileName = "pairing.json";
@@ -22,7 +22,7 @@ public static class PairingHandoff
         var path = Path.Combine(dir, FileName);
         // Writes to a temp file first. The move then replaces the final file in a single step.
         File.WriteAllText(path + ".tmp", JsonSerializer.Serialize(h, Contract.Json));
-        File.Move(path + ".tmp", path, overwrite: true);   // tray watcher never sees a partial file
+        File.Move(path + ".tmp", path, overwrite: true);   // the service never sees a partial file
     }
 
     public static bool TryConsume(string dir, ISecretProtector protector, AgentState state)
